@@ -1,0 +1,7 @@
+namespace DataCommon
+{
+    public class CheckUkeyResponse : BaseResponse
+    {
+    }
+    //注：详见BaseResponse
+}

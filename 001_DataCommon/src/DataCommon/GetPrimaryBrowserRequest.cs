@@ -1,0 +1,7 @@
+namespace DataCommon
+{
+    public class GetPrimaryBrowserRequest
+    {
+        public string UserName { get; set; }
+    }
+}
