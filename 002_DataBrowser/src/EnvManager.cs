@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AutoUpdaterDotNET;
 using DataBrowser.Config;
 using DataBrowser.Thread;
 using Path = System.IO.Path;

@@ -26,16 +26,16 @@ namespace DataBrowser
         /// <summary>
         /// The configuration is loaded from nlog.config next to the executable when the class is
         /// first touched, and from then on the unhandled-exception handler is in place.
-        /// IsFatalEnabled is read before that configuration is applied.
+        /// IsFatalEnabled is read once that configuration is applied.
         /// </summary>
         static Log()
         {
             Logger = NLog.LogManager.GetLogger("EipLog");
-            IsFatalEnabled = Logger.IsFatalEnabled;
             var f = Path.Combine(
                 Path.GetDirectoryName(Wellalia.Utility.Path.GetExePath()) ?? string.Empty, "nlog.config");
             Console.WriteLine("try read log config from:{0}", f);
             NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(f);
+            IsFatalEnabled = Logger.IsFatalEnabled;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
         }
 

@@ -43,6 +43,7 @@ namespace DataBrowser
 
         public void ShowNotModel()
         {
+            Show();
         }
 
         private void ok_Clicked(object sender, RoutedEventArgs args)

@@ -1,4 +1,3 @@
-using SkiaSharp;
 using System;
 using System.Net.NetworkInformation;
 using System.Windows;

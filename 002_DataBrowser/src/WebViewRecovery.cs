@@ -1,5 +1,4 @@
 using DataBrowser.Data;
-using DataBrowser.SiteBlock;
 using DataBrowser.Thread;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

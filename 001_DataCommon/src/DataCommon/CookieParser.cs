@@ -30,7 +30,7 @@ namespace DataCommon
 
                 if (int.TryParse(str, out var seconds))
                 {
-                    return DateTime.Now.AddDays(seconds);
+                    return DateTime.Now.AddSeconds(seconds);
                 }
                 else
                 {
@@ -68,7 +68,8 @@ namespace DataCommon
             {
                 var t = list[i];
                 var p = t.IndexOf("=");
-                var name = string.Empty;
+                // A segment without '=' is a flag attribute such as "Secure": all of it is the name.
+                var name = t.Trim();
                 var val = string.Empty;
                 if (p != -1)
                 {
@@ -79,7 +80,7 @@ namespace DataCommon
                 if (i == 0)
                 {
                     // If the first segment has no '=', the cookie keeps no name or value.
-                    if (!string.IsNullOrEmpty(name))
+                    if (p != -1 && !string.IsNullOrEmpty(name))
                     {
                         cookie.Name = name;
                         cookie.Value = val;

@@ -31,6 +31,24 @@ namespace DataBrowser.Data
             await UpdateLoacalConfig(true);
         }
 
+        /// <summary>
+        /// The configuration without a server (UseServerConfig false): every .xml file of the
+        /// Configs folder beside the program, keyed by its full path.
+        /// </summary>
+        public void LoadLocalConfig()
+        {
+            var folder = Path.Combine(Path.GetDirectoryName(Wellalia.Utility.Path.GetExePath()) ?? string.Empty, "Configs");
+            AppConfig.Instance.Clear();
+            if (Directory.Exists(folder))
+            {
+                foreach (var file in Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories))
+                {
+                    AppConfig.Instance.Load(file, File.ReadAllText(file));
+                }
+            }
+            DataManager.Instance.InitConfig();
+        }
+
         async Task CheckVersion()
         {
             while (true)

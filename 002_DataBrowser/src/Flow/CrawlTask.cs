@@ -2,7 +2,7 @@ using System.Net;
 using DataBrowser.Config;
 using DataBrowser.Data;
 using System.Threading.Tasks;
-using DataBrowser.Flow.Steps.Js;
+using static DataBrowser.Flow.Steps.Js;
 using DataBrowser.Thread;
 using NLog;
 using System.Globalization;

@@ -1,4 +1,3 @@
-using DataBrowser.Common;
 using DataBrowser.Config;
 using DataBrowser.Data;
 using DataBrowser.Flow.Steps;

@@ -1,4 +1,3 @@
-using DataBrowser.Common;
 using DataBrowser.Config;
 using DataBrowser.Data;
 using DataBrowser.Flow.Steps;
@@ -89,6 +88,31 @@ namespace DataBrowser.Flow
 
         public void Debug()
         {
+            m_WebView.Run(t => t.OpenDevToolsWindow());
+        }
+
+        /// <summary>
+        /// document.cookie of the page, read from the shared store of this webview's profile.
+        /// </summary>
+        public string DocumentGetCookie()
+        {
+            return CookieManager.Instance.DocumentGetCookie(m_WebView.Run(t => t.Profile.ProfileName), new Uri(m_WebView.Run(t => t.Source)));
+        }
+
+        /// <summary>
+        /// A document.cookie assignment; a change of the shared store is uploaded.
+        /// </summary>
+        public void DocumentSetCookie(string value)
+        {
+            var userName = m_WebView.Run(t => t.Profile.ProfileName);
+            var oldCookies = HttpManager.GetCookieContainer(userName).GetAllCookies();
+            CookieManager.Instance.DocumentSetCookie(userName, new Uri(m_WebView.Run(t => t.Source)), value);
+            _ = CookieManager.Instance.CompareCookies(oldCookies, userName, ClientConfig.Instance.ClientId, true);
+        }
+
+        public async Task Delay(int ms)
+        {
+            await Task.Delay(ms);
         }
 
         public async Task DeleteCookies(string url)

@@ -1,4 +1,3 @@
-using iDRCDLL.Models.QP;
 using InvoiceVerify.Models;
 using Newtonsoft.Json;
 using System;

@@ -221,9 +221,9 @@ namespace DataBrowser.Thread
                 catch (Exception ex)
                 {
                     Log.Warn($"ThreadWebView2 RunAsync exception {ex}");
-                    // SetException puts the source in a faulted state, so the SetResult call below
-                    // then throws on the UI thread instead of reaching the awaiting caller.
+                    // The fault reaches the awaiting caller; SetResult below is skipped.
                     source.SetException(ex);
+                    return;
                 }
                 source.SetResult();
             });
@@ -261,6 +261,7 @@ namespace DataBrowser.Thread
                 {
                     Log.Warn($"ThreadWebView2 Run exception {ex}");
                     source.SetException(ex);
+                    return;
                 }
                 source.SetResult();
             });

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DataBrowser.Data;
+using DataBrowser.Thread;
 using Microsoft.Web.WebView2.Core;
 
 namespace DataBrowser.Flow.Steps
