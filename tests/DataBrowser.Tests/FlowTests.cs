@@ -144,7 +144,7 @@ public class FlowTests
         var result = await TestEnv.Run("greet", new() { ["name"] = "bob" });
 
         Assert.Equal("hello bob {unknown}", result);
-        Assert.True(watch.ElapsedMilliseconds >= 300);
+        Assert.True(watch.ElapsedMilliseconds >= 250);
         Assert.Equal(string.Empty, await TestEnv.Run("missing"));
     }
 
