@@ -14,7 +14,7 @@ namespace DataBrowser
         {
             // The first touch of Log reads nlog.config and installs the crash handler.
             Log.Info($"DataBrowser {ClientConfig.Instance.CommonConfig.Version} start");
-            WebServer.Instance.Start();
+            ServerLogUtility.Run(WebServer.Instance.Start);
             if (ClientConfig.Instance.CommonConfig.UseServerConfig)
             {
                 await ConfigManager.Instance.GetConfig();

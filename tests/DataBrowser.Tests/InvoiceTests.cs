@@ -69,6 +69,20 @@ public class InvoiceTests
     }
 
     [Fact]
+    public async Task ParseInvoiceAnswersThePage()
+    {
+        var engine = new DataBrowser.Flow.HostedEngine(null);
+
+        var found = JsonConvert.DeserializeObject<InvoiceQueryResult>(await engine.ParseInvoice("044001", "123", "20230105", "04", "113", "", Reply("001", "0")));
+        Assert.True(found.IsSuccess);
+        Assert.Equal("Seller Co", found.Invoice.InvoiceCompany);
+
+        var missing = JsonConvert.DeserializeObject<InvoiceQueryResult>(await engine.ParseInvoice("044001", "123", "20230105", "04", "113", "", Reply("009", "0")));
+        Assert.False(missing.IsSuccess);
+        Assert.Equal(InvoiceValidateCode.InvoiceNotFound, missing.ValidateCode);
+    }
+
+    [Fact]
     public void ProvinceCarCodeLookups()
     {
         Assert.Equal("粤", ProvinceCarCode.GetNameByAreaCode("44"));

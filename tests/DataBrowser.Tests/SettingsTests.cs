@@ -1,0 +1,31 @@
+using DataBrowser.Config;
+
+namespace DataBrowser.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void FatalFollowsTheConfiguration()
+    {
+        Assert.True(Log.IsFatalEnabled);
+    }
+
+    [Fact]
+    public void AllowedDomainsCoverTheirSubdomains()
+    {
+        var config = ClientConfig.Instance;
+        Assert.True(config.IsAllowedDomain("http://any.test/"));
+        config.AllowedDomains.Add("example.com");
+        try
+        {
+            Assert.True(config.IsAllowedDomain("https://example.com/a"));
+            Assert.True(config.IsAllowedDomain("https://www.Example.com/a"));
+            Assert.False(config.IsAllowedDomain("https://badexample.com/"));
+            Assert.False(config.IsAllowedDomain(""));
+        }
+        finally
+        {
+            config.AllowedDomains.Clear();
+        }
+    }
+}
