@@ -22,6 +22,15 @@ public class DataCommonTests
     }
 
     [Fact]
+    public void ResCodeDescriptionsComeFromAttributes()
+    {
+        Assert.Equal("调用成功", ResCode.GetDescription(1000));
+        Assert.Equal("账号注销中", ResCode.GetDescription(3009));
+        Assert.Equal(string.Empty, ResCode.GetDescription(1001));
+        Assert.Equal(string.Empty, ResCode.GetDescription(4242));
+    }
+
+    [Fact]
     public void ConfigPasswordIsFixedPerSeed()
     {
         var password = ConfigEncrypt.GetPassword("seed-1");

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Reflection;
 
 namespace InvoiceVerify.Models
 {
@@ -117,10 +118,22 @@ namespace InvoiceVerify.Models
         public static int AccountCanceling { get; } = 3009;
 
         /// <summary>
-        /// GetDescription answers only from this dictionary. The Description attributes above are
-        /// not read by any shown code.
+        /// GetDescription answers only from this dictionary, filled once from the Description
+        /// attributes above (a code without one has no entry).
         /// </summary>
         private static Dictionary<int, string> s_dics { get; } = new Dictionary<int, string>();
+
+        static ResCode()
+        {
+            foreach (var property in typeof(ResCode).GetProperties(BindingFlags.Public | BindingFlags.Static))
+            {
+                var description = property.GetCustomAttribute<DescriptionAttribute>();
+                if (description != null && property.PropertyType == typeof(int))
+                {
+                    s_dics[(int)property.GetValue(null)] = description.Description;
+                }
+            }
+        }
 
         /// <summary>
         /// Gives an empty string, never null, for a code that has no entry.
