@@ -91,6 +91,7 @@ public static class WebViewRecovery
         {
             t.ProcessFailed -= WebView_ProcessFailed;
         });
+        m_WebViews.TryRemove(info.WebView.CoreWebView2.Run(t => t), out _);
 
         info.Before(info.WebView);
 

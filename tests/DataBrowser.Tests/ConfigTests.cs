@@ -45,6 +45,11 @@ public class ConfigTests
         await GetConfigFrom(server.Url());
 
         AssertPackageLoaded();
+
+        await using var wrongSeed = await TestEnv.StartServer(Data("Secure.zip"), "other-seed");
+        await GetConfigFrom(wrongSeed.Url());
+
+        AssertPackageLoaded();
     }
 
     [Fact]

@@ -17,6 +17,8 @@ public class DataCommonTests
         Assert.Equal("增值税专用发票", InvoiceCategory.GetInvoiceCategoryByKey("01"));
         Assert.Equal("其他发票", InvoiceCategory.GetInvoiceCategoryByKey("777"));
         Assert.True(InvoiceCategory.IsElectronic("10"));
+        Assert.True(InvoiceCategory.IsElectronic("32"));
+        Assert.Equal(InvoiceCategory.ElectronicCategoryType, InvoiceCategory.GetInvoiceCategoryType("31"));
         Assert.False(InvoiceCategory.IsElectronic("04"));
         Assert.Equal(string.Empty, InvoiceCategory.GetInvoiceCategoryType("777"));
     }

@@ -146,6 +146,23 @@ public class FlowTests
         Assert.Equal("hello bob {unknown}", result);
         Assert.True(watch.ElapsedMilliseconds >= 250);
         Assert.Equal(string.Empty, await TestEnv.Run("missing"));
+
+        var task = Config.AppConfig.Instance.Definitions[0].Start("window", "store", new(), null);
+        task.CurrentStep = new DataBrowser.Flow.Steps.Wait();
+        await task.Response(null, new() { Headers = new() { new("X-A", "1") } }, new() { Content = "body"u8.ToArray() });
+        Assert.Equal("body|1", task.HandleExpression("{ResponseBody:utf-8}|{RequestHeader:X-A}"));
+    }
+
+    [Fact]
+    public async Task WaitEndsWhenTheFlowTimesOut()
+    {
+        TestEnv.LoadDefinitions("""
+            <Definition Id="wait" TimeOut="200">
+              <Steps><Wait /><Wait /><CrawlResult Input="done" /></Steps>
+            </Definition>
+            """);
+
+        Assert.Equal("done", await TestEnv.Run("wait").WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

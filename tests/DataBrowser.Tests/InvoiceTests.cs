@@ -11,7 +11,7 @@ public class InvoiceTests
     /// A check reply of the service: key1 the result code, key2 the fields split by "≡", key3 the
     /// line items.
     /// </summary>
-    static string Reply(string code, string remark)
+    static string Reply(string code, string remark, string items = "Pen█A4█box█2█50█100█13%█13")
     {
         var fields = new string[18];
         Array.Fill(fields, string.Empty);
@@ -24,7 +24,7 @@ public class InvoiceTests
         {
             ["key1"] = code,
             ["key2"] = string.Join("≡", fields),
-            ["key3"] = "Pen█A4█box█2█50█100█13%█13",
+            ["key3"] = items,
             ["key4"] = "checked",
         });
     }
@@ -46,6 +46,9 @@ public class InvoiceTests
         Assert.Equal(100m, product.Amount);
         Assert.Equal("Pen", result.Invoice.BuyContent);
         Assert.Contains("\"f_checkCode\":\"567890\"", result.Request);
+
+        var eInvoice = await new InvoiceHandler().QueryInvoice("", "123", "20230105", "10", 113m, "", Reply("001", "0", "Pen≡A4≡box≡2≡50≡100≡13≡13▄Ink≡≡≡1≡5≡5≡6≡0.3"));
+        Assert.Equal(new[] { (2m, 0.13m), (1m, 0.06m) }, eInvoice.Invoice.InvoiceProducts.Select(p => (p.Qty, p.TaxRate)));
     }
 
     [Fact]
@@ -57,6 +60,9 @@ public class InvoiceTests
         Assert.Equal("009", notFound.ResCode);
         Assert.Equal("查无此票", notFound.ResMsg);
         Assert.Equal(InvoiceValidateCode.InvoiceNotFound, notFound.ValidateCode);
+
+        var usable = await handler.QueryInvoice("", "123", "20230105", "04", 113m, "", Reply("001", "1"));
+        Assert.Equal(InvoiceValidateCode.Success, usable.ValidateCode);
 
         var voided = await handler.QueryInvoice("", "123", "20230105", "04", 113m, "", Reply("001", "2"));
         Assert.False(voided.IsSuccess);

@@ -11,7 +11,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void AllowedDomainsCoverTheirSubdomains()
+    public async Task AllowedDomainsCoverTheirSubdomains()
     {
         var config = ClientConfig.Instance;
         Assert.True(config.IsAllowedDomain("http://any.test/"));
@@ -22,6 +22,9 @@ public class SettingsTests
             Assert.True(config.IsAllowedDomain("https://www.Example.com/a"));
             Assert.False(config.IsAllowedDomain("https://badexample.com/"));
             Assert.False(config.IsAllowedDomain(""));
+            var engine = new DataBrowser.Flow.HostedEngine(null);
+            await Assert.ThrowsAsync<Exception>(() => engine.StartLocalTaskForSignalR("{}"));
+            Assert.Throws<Exception>(() => engine.LoginBrowser("http://127.0.0.1:1/hub", "t", "e", 1));
         }
         finally
         {

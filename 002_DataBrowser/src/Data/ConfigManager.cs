@@ -84,9 +84,6 @@ namespace DataBrowser.Data
                 {
                   
                     var newConfigs = new Dictionary<string, string>();
-                    // Existing config is cleared before the download, so a failed download or
-                    // extract leaves AppConfig empty until a later successful update.
-                    AppConfig.Instance.Clear();
                     Log.Info($"开始下载配置");
                     // The shared handler is passed with disposeHandler false so disposing this
                     // client keeps it usable.
@@ -117,8 +114,10 @@ namespace DataBrowser.Data
                                         }
                                     }
                                 }
-                                // Configs is swapped in as a complete new dictionary so readers
-                                // never see a half-filled one.
+                                // Existing config is cleared only once the whole package is read,
+                                // so a failed download or extract keeps it. Configs is swapped in
+                                // as a complete new dictionary so readers never see a half-filled one.
+                                AppConfig.Instance.Clear();
                                 Configs = newConfigs;
                                 Log.Info("开始加载配置");
                                 foreach (var key in Configs.Keys)

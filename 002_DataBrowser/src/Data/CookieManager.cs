@@ -70,12 +70,17 @@ namespace DataBrowser.Data
                 // Registration happens before any cookie copy. A failure in the copy still leaves
                 // the webview tracked, and IsLive treats it as live.
                 m_WebviewUserNames[webView] = userName;
-                if (!m_WebViews.TryGetValue(userName, out var dict))
+                // The lock keeps a profile's set from being created twice or dropped by
+                // StopMonitorWebView while this webview joins it.
+                lock (m_WebViews)
                 {
-                    dict = new ConcurrentDictionary<ThreadWebView2, ThreadWebView2>();
-                    m_WebViews[userName] = dict;
+                    if (!m_WebViews.TryGetValue(userName, out var dict))
+                    {
+                        dict = new ConcurrentDictionary<ThreadWebView2, ThreadWebView2>();
+                        m_WebViews[userName] = dict;
+                    }
+                    dict[webView] = webView;
                 }
-                dict[webView] = webView;
                 if (ClientConfig.Instance.CommonConfig.SupportShareIp)
                 {
                     var cookies = HttpManager.GetCookieContainer(userName).GetAllCookies();
@@ -104,12 +109,15 @@ namespace DataBrowser.Data
         {
             if (m_WebviewUserNames.TryRemove(webview, out string userName))
             {
-                if (m_WebViews.TryGetValue(userName, out var dict))
+                lock (m_WebViews)
                 {
-                    dict.TryRemove(webview, out _);
-                    if (!dict.Any())
+                    if (m_WebViews.TryGetValue(userName, out var dict))
                     {
-                        m_WebViews.TryRemove(userName, out _);
+                        dict.TryRemove(webview, out _);
+                        if (!dict.Any())
+                        {
+                            m_WebViews.TryRemove(userName, out _);
+                        }
                     }
                 }
                 m_ScriptIds.TryRemove(webview.CoreWebView2, out _);
@@ -409,26 +417,52 @@ namespace DataBrowser.Data
         }
     });
 
-    setTimeout = async function(a, b) {
-        await chrome.webview.hostObjects.DataApi.Delay(b);
-        if (a instanceof Function)
-            a();
-        else
-            eval(a);
-    }
+    (function() {
+        var timers = {}, timerId = 0;
+        setTimeout = function(a, b, ...args) {
+            var id = ++timerId;
+            timers[id] = true;
+            chrome.webview.hostObjects.DataApi.Delay(b || 0).then(function() {
+                if (!timers[id])
+                    return;
+                delete timers[id];
+                if (a instanceof Function)
+                    a(...args);
+                else
+                    eval(a);
+            });
+            return id;
+        }
+        clearTimeout = function(id) {
+            delete timers[id];
+        }
+    })();
 }";
                     builder.AppendLine(js);
                 }
                 else
                 {
                     var js = @"if (!document.OverrideCookie) {
-    setTimeout = async function(a, b) {
-        await chrome.webview.hostObjects.DataApi.Delay(b);
-        if (a instanceof Function)
-            a();
-        else
-            eval(a);
-    }
+    (function() {
+        var timers = {}, timerId = 0;
+        setTimeout = function(a, b, ...args) {
+            var id = ++timerId;
+            timers[id] = true;
+            chrome.webview.hostObjects.DataApi.Delay(b || 0).then(function() {
+                if (!timers[id])
+                    return;
+                delete timers[id];
+                if (a instanceof Function)
+                    a(...args);
+                else
+                    eval(a);
+            });
+            return id;
+        }
+        clearTimeout = function(id) {
+            delete timers[id];
+        }
+    })();
 }";
                     builder.AppendLine(js);
                 }

@@ -88,6 +88,10 @@ namespace DataBrowser.Flow
                     await step.Response(this, rr.Request, rr.Response);
                 }
             }
+            catch (Exception e)
+            {
+                Log.Warn($"[{Id}] HandleStepResponse exception: {e}");
+            }
             finally
             {
                 // The flag is reset before the emptiness check below, so an item enqueued after
@@ -339,7 +343,7 @@ namespace DataBrowser.Flow
                 return e;
             }
 
-            e = Regex.Replace(e, @"\{\s*(?<name>[^\{\}\s]*)(\s*:\s*(?<param>[^\{\}\s]*))?\s*\}", match =>
+            e = Regex.Replace(e, @"\{\s*(?<name>[^\{\}\s:]*)(\s*:\s*(?<param>[^\{\}\s]*))?\s*\}", match =>
             {
                 string name = match.Groups["name"].Value;
                 string param1 = GetSystemParameter(name, match.Groups["param"].Value);

@@ -137,14 +137,14 @@ namespace DataBrowser.Flow
             {
                 if (m_Executings.TryGetValue(task.WebView, out var t) && t == task)
                 {
-                    m_Executings.TryRemove(task.WebView, out var old);
+                    m_Executings.TryRemove(new KeyValuePair<ThreadCoreWebView2, CrawlTask>(task.WebView, task));
                 }
             }
             else
             {
                 if (m_ExecutingStandalones.TryGetValue(task.WindowName, out var t) && t == task)
                 {
-                    m_ExecutingStandalones.TryRemove(task.WindowName, out var old);
+                    m_ExecutingStandalones.TryRemove(new KeyValuePair<string, CrawlTask>(task.WindowName, task));
                 }
             }
         }

@@ -198,7 +198,7 @@ namespace DataBrowser.Flow
             }
         }
 
-        public async void LoginBrowser(string url, string businessType, string enterpriseId, int capacity)
+        public void LoginBrowser(string url, string businessType, string enterpriseId, int capacity)
         {
             CheckDomain();            
             SignalRManager.Instance.Login(url, businessType, enterpriseId,capacity);
@@ -270,9 +270,18 @@ namespace DataBrowser.Flow
                                         window.Show();
                                     }
 
-                                    string? t = await definition
-                                    .Start(window.CurrentWebView.CoreWebView2, parameters, request.TaskId)
-                                    .Execute();
+                                    string? t;
+                                    try
+                                    {
+                                        t = await definition
+                                        .Start(window.CurrentWebView.CoreWebView2, parameters, request.TaskId)
+                                        .Execute();
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        source.TrySetException(ex);
+                                        return;
+                                    }
                                     result = t;
                                     if (result == null)
                                     {
@@ -340,6 +349,7 @@ namespace DataBrowser.Flow
 
         public async Task<string> StartLocalTaskForSignalR(string t)
         {
+            CheckDomain();
             try
             {
                 StartLocalTaskRequest request = JsonSerializer.Deserialize<StartLocalTaskRequest>(t);
@@ -449,7 +459,7 @@ namespace DataBrowser.Flow
             CheckDomain();
             try
             {
-                string fullPath = Path.GetFullPath(file);
+                string fullPath = GetDownloadPath(file);
                 if (IsInDownloadFolder(fullPath) && File.Exists(fullPath))
                 {
                     File.Delete(fullPath);
@@ -479,6 +489,7 @@ namespace DataBrowser.Flow
 
         public async Task<string> CheckLogin(string province, string userName)
         {
+            CheckDomain();
             return await StatusManager.Instance.CheckLogin(province, userName);
         }
     }

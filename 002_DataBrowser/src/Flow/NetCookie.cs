@@ -27,13 +27,16 @@ namespace DataBrowser.Flow
 
         public CoreWebView2Cookie ToWebCookie(ThreadWebView2 webview)
         {
-            // The WebView2 cookie is created through the view's own thread via Run, which WebView2
-            // objects require.
+            // The WebView2 cookie is created and filled on the view's own thread via Run, which
+            // WebView2 objects require.
             CoreWebView2Cookie cookie = webview.CoreWebView2.Run(t => t.CookieManager.CreateCookie(Name, Value, Domain, Path));
-            cookie.IsHttpOnly = IsHttpOnly;
-            cookie.IsSecure = IsSecure;
-            cookie.Expires = Expires;
-            cookie.SameSite = SameSite;
+            webview.CoreWebView2.Run(t =>
+            {
+                cookie.IsHttpOnly = IsHttpOnly;
+                cookie.IsSecure = IsSecure;
+                cookie.Expires = Expires;
+                cookie.SameSite = SameSite;
+            });
             return cookie;
         }
 

@@ -334,9 +334,9 @@ namespace DataBrowser.Invoice
             // 1:可用,2:作废,3:冲红,7:全电作废,8:全电冲红已开具红票
             switch (invoiceRemark)
             {
-                // These codes differ from the comment above: "0" is treated as valid and "1" as
-                // destroyed.
+                // "1" is usable as the comment above says; "0" is treated as valid too.
                 case "0":
+                case "1":
                     invoiceInfo.ValidateCode = InvoiceValidateCode.Success;
                     invoiceInfo.InvoiceStatus = InvoiceSelfStatus.Success;
                     break;
@@ -345,10 +345,6 @@ namespace DataBrowser.Invoice
                 case "7":
                     invoiceInfo.ValidateCode = InvoiceValidateCode.InvoiceIsRedEntry;
                     invoiceInfo.InvoiceStatus = InvoiceSelfStatus.InvoiceIssueScarletteenStuff;
-                    break;
-                case "1":
-                    invoiceInfo.ValidateCode = InvoiceValidateCode.InvoiceHasBeenDestroyed;
-                    invoiceInfo.InvoiceStatus = InvoiceSelfStatus.AlreadyDestroyedInvoice;
                     break;
                 // 作废
                 case "2":
@@ -649,10 +645,11 @@ namespace DataBrowser.Invoice
             {
                 // 发票明细信息
                 var data = product.Split("▎", StringSplitOptions.None);
-                // One piece means there was no "▎", so the item is split on "≡" again.
+                // One piece means there was no "▎": the item's columns are separated by "≡"
+                // instead of "█".
                 if (data.Length <= 1)
                 {
-                    data = product.Split("≡", StringSplitOptions.None);
+                    data = new[] { product.Replace("≡", "█") };
                 }
 
                 foreach (var multipleData in data)
@@ -756,12 +753,12 @@ namespace DataBrowser.Invoice
                 Name = data[0],
                 SpecModel = data[1],
                 MeasureUnit = data[2],
-                TaxRate = GetRate(data[3]),
+                TaxRate = GetRate(data[6]),
 
                 Amount = AmountFormat(data[5]),
                 Price = AmountFormat(data[4])
             };
-            decimal.TryParse(data[6], out decimal qty);
+            decimal.TryParse(data[3], out decimal qty);
             result.Qty = qty;
             result.TaxPrice = AmountFormat(data[7]);
             return result;

@@ -151,7 +151,7 @@ namespace InvoiceVerify.Models
         /// </summary>
         public bool IsSupport { get; set; }
         /// <summary>
-        /// 发票类型：[10电子发票(普通发票),20电子发票(增值税专用发票),899财政电子票据]其他为纸质,默认为纸质发票
+        /// 发票类型：[10电子发票(普通发票),20电子发票(增值税专用发票),31/32全电发票,899财政电子票据]其他为纸质,默认为纸质发票
         /// <see cref="InvoiceCategory.PaperCategoryType" />
         /// </summary>
         public string InvoiceCategoryType { get; set; }
@@ -191,8 +191,8 @@ namespace InvoiceVerify.Models
             new InvoiceCategory("902","航空客票行程单",true){CannotValidate=true},
             new InvoiceCategory("904","收据",true){CannotValidate=true},
             new InvoiceCategory("111","纸质发票",false){IsSupport=false},
-            new InvoiceCategory("32","全电票"){ IsSupport = true },
-            new InvoiceCategory("31","全电票"){ IsSupport = true },
+            new InvoiceCategory("32","全电票"){ IsSupport = true, InvoiceCategoryType=ElectronicCategoryType },
+            new InvoiceCategory("31","全电票"){ IsSupport = true, InvoiceCategoryType=ElectronicCategoryType },
             new InvoiceCategory("998","其它票据"){CannotValidate=true},
             new InvoiceCategory("999","其它票据"){CannotValidate=true},
             new InvoiceCategory(PaperCategory,PaperCategory,false){IsSupport=false,CannotValidate=true}

@@ -77,6 +77,7 @@ public class Javascript : Step, ITaskBrowserEvents
             exeResult.ErrCode = -1;
             exeResult.ErrorMessage = $"{task.Id}-js执行出错:{e}";
             Log.Warn($"[{task.Id}] Javascript Execute exception {e},\njs:{js}", e);
+            DataManager.Instance.StopListen(task.WebView, task);
             return exeResult;
         }
     }

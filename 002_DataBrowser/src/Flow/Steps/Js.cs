@@ -41,7 +41,7 @@ namespace DataBrowser.Flow.Steps
             {
                 // The host object is registered under "JsApi" before injection because the wrapper
                 // below reaches it through chrome.webview.hostObjects.JsApi.
-                DataManager.Instance.SaveScripts(task, task.WebView.Run(t => t.Source), "JS执行", js);
+                DataManager.Instance.SaveScripts(task, task.WebView?.Run(t => t.Source), "JS执行", js);
                 string result = string.Empty;
                 if (task.WebView != null)
                 {

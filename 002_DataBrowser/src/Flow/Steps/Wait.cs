@@ -22,17 +22,19 @@ namespace DataBrowser.Flow.Steps
 
         public override Task<ExecuteStep> Execute(CrawlTask task, CancellationToken cancel)
         {
-            cancel.Register(() => { CompletSuccess(task); });
             var completeSource = new TaskCompletionSource<ExecuteStep>();
             task.TaskSource = completeSource;
 
-            // The regex is built from the resolved expression once per run. When Url is empty it
-            // stays null or keeps the previous run's value, and Loaded and Response rely on it.
-            if (!String.IsNullOrEmpty(Url))
-                m_UrlRegEx = new Regex(task.HandleExpression(Url));
+            // The regex is built from the resolved expression once per run. An empty Url gives an
+            // empty regex, which matches any URL.
+            m_UrlRegEx = new Regex(task.HandleExpression(Url) ?? string.Empty);
 
             DataBrowser.Data.DataManager.Instance.Listen(task.WebView, task);
 
+            // Registered once TaskSource is set, so an already cancelled token completes this run;
+            // the registration is released when the run completes.
+            var registration = cancel.Register(() => { CompletSuccess(task); });
+            completeSource.Task.ContinueWith(_ => registration.Dispose());
             return completeSource.Task;
         }
 
@@ -66,7 +68,7 @@ namespace DataBrowser.Flow.Steps
         {
             // The expression is resolved and compiled again on every call, independent of
             // m_UrlRegEx, so it can be called before Execute has run.
-            var regex = new Regex(task.HandleExpression(Url));
+            var regex = new Regex(task.HandleExpression(Url) ?? string.Empty);
             if (regex.IsMatch(requestUrl))
             {
                 return true;
