@@ -20,19 +20,6 @@ public class Javascript : Step, ITaskBrowserEvents
     public override async Task<ExecuteStep> Execute(CrawlTask task, CancellationToken cancel)
     {
         Log.Trace($"[{task.Id}, {task.Definition.Name}] Javascript准备执行");
-        // Task cancellation completes the step with the TaskTimeout result or a message asking for
-        // it to be configured.
-        cancel.Register(() =>
-        {
-            if (task.Definition.ErrorHandler.TaskTimeout is ErrorHandlerConfig cfg)
-            {
-                Finish(task, false, task.HandleExpression(cfg.Result));
-            }
-            else
-            {
-                Finish(task, false, @"请配置ErrorHandler的TaskTimeout");
-            }
-        });
         var js = task.HandleExpression(Expression);
         var exeResult = SuccessResult(task);
         // Listening starts before any script runs so responses the script triggers are not missed;
@@ -67,6 +54,20 @@ public class Javascript : Step, ITaskBrowserEvents
             // TaskSource must be set before the script runs, since the script's path to Finish
             // reads it.
             task.TaskSource = taskResult;
+            // Task cancellation completes the step with the TaskTimeout result or a message asking
+            // for it to be configured; it is registered once TaskSource is set, so a task that is
+            // already cancelled ends this step too.
+            cancel.Register(() =>
+            {
+                if (task.Definition.ErrorHandler.TaskTimeout is ErrorHandlerConfig cfg)
+                {
+                    Finish(task, false, task.HandleExpression(cfg.Result));
+                }
+                else
+                {
+                    Finish(task, false, @"请配置ErrorHandler的TaskTimeout");
+                }
+            });
             await task.WebView.RunAsync(t => t.ExecuteScriptAsync(js));
             Log.Trace($"[{task.Id}, {task.Definition.Name}] Javascript启动执行完成，url:{task.WebView.Run(t => t.Source)}");
             // The step ends only when taskResult completes, not when the script returns.
