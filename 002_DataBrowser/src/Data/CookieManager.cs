@@ -393,6 +393,32 @@ namespace DataBrowser.Data
             }
         }
 
+        /// <summary>
+        /// Both modes route page timers through the host's Delay: setTimeout returns an id that
+        /// clearTimeout cancels, and extra arguments reach the callback.
+        /// </summary>
+        const string TimerScript = @"    (function() {
+        var timers = {}, timerId = 0;
+        setTimeout = function(a, b, ...args) {
+            var id = ++timerId;
+            timers[id] = true;
+            chrome.webview.hostObjects.DataApi.Delay(b || 0).then(function() {
+                if (!timers[id])
+                    return;
+                delete timers[id];
+                if (a instanceof Function)
+                    a(...args);
+                else
+                    eval(a);
+            });
+            return id;
+        }
+        clearTimeout = function(id) {
+            delete timers[id];
+        }
+    })();
+";
+
         internal async Task InjectJsSystem(ThreadCoreWebView2 webview, string uri)
         {
             try
@@ -417,53 +443,13 @@ namespace DataBrowser.Data
         }
     });
 
-    (function() {
-        var timers = {}, timerId = 0;
-        setTimeout = function(a, b, ...args) {
-            var id = ++timerId;
-            timers[id] = true;
-            chrome.webview.hostObjects.DataApi.Delay(b || 0).then(function() {
-                if (!timers[id])
-                    return;
-                delete timers[id];
-                if (a instanceof Function)
-                    a(...args);
-                else
-                    eval(a);
-            });
-            return id;
-        }
-        clearTimeout = function(id) {
-            delete timers[id];
-        }
-    })();
-}";
+" + TimerScript + "}";
                     builder.AppendLine(js);
                 }
                 else
                 {
                     var js = @"if (!document.OverrideCookie) {
-    (function() {
-        var timers = {}, timerId = 0;
-        setTimeout = function(a, b, ...args) {
-            var id = ++timerId;
-            timers[id] = true;
-            chrome.webview.hostObjects.DataApi.Delay(b || 0).then(function() {
-                if (!timers[id])
-                    return;
-                delete timers[id];
-                if (a instanceof Function)
-                    a(...args);
-                else
-                    eval(a);
-            });
-            return id;
-        }
-        clearTimeout = function(id) {
-            delete timers[id];
-        }
-    })();
-}";
+" + TimerScript + "}";
                     builder.AppendLine(js);
                 }
                 // Any script added earlier is removed before the new one is added, so switching
