@@ -52,15 +52,15 @@ namespace DataBrowser
             }
             var saveDir = GetCalcSaveDir();
             var savepath = Path.Combine(saveDir, storeName ?? "");
-            var d = DriveInfo.GetDrives()              //获取机器驱动器，返回值是一个集合
+            var drive = DriveInfo.GetDrives()              //获取机器驱动器，返回值是一个集合
                 .Where(t => t.DriveType == DriveType.Fixed && t.IsReady)       //可读 && 磁盘类型是固定磁盘
                .OrderByDescending(t => t.AvailableFreeSpace)      //数据以‘磁盘可用大小’进行排序
                               .FirstOrDefault();
 
 
-            if (d != null)
+            if (drive != null)
             {
-                var rootDir = d.RootDirectory.FullName;
+                var rootDir = drive.RootDirectory.FullName;
                 // Plain prefix test: with drives C: and D: and D: having more space, a path under
                 // C:\ fails and the drive-root folder is used instead.
                 if (savepath.StartsWith(rootDir))

@@ -31,10 +31,10 @@ namespace DataBrowser
         static Log()
         {
             Logger = NLog.LogManager.GetLogger("EipLog");
-            var f = Path.Combine(
+            var configFile = Path.Combine(
                 Path.GetDirectoryName(Wellalia.Utility.Path.GetExePath()) ?? string.Empty, "nlog.config");
-            Console.WriteLine("try read log config from:{0}", f);
-            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(f);
+            Console.WriteLine("try read log config from:{0}", configFile);
+            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(configFile);
             IsFatalEnabled = Logger.IsFatalEnabled;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
         }
@@ -81,14 +81,14 @@ namespace DataBrowser
                         webClient.Headers.Add("Content-Type", "application/json");
 
                         // 发送POST请求，并获取响应
-                        string s3 = JsonSerializer.Serialize(uploadRequest);
-                        byte[] d3 = Encoding.UTF8.GetBytes(s3);
-                        byte[] response = webClient.UploadData(url, d3);
+                        string json = JsonSerializer.Serialize(uploadRequest);
+                        byte[] data = Encoding.UTF8.GetBytes(json);
+                        byte[] response = webClient.UploadData(url, data);
 
                         // 将响应转换为字符串
-                        s3 = Encoding.UTF8.GetString(response);
+                        json = Encoding.UTF8.GetString(response);
 
-                        var result = JsonSerializer.Deserialize<BaseResponse>(s3);
+                        var result = JsonSerializer.Deserialize<BaseResponse>(json);
 
                         Error($"Uploadded UnhandledException to server: {result.Code}, {result.Message}");
                     }

@@ -41,7 +41,7 @@ namespace DataBrowser
             }
         }
 
-        public void ShowNotModel()
+        public void ShowNotModal()
         {
             Show();
         }

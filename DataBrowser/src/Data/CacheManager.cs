@@ -219,8 +219,7 @@ namespace DataBrowser.Data
                     return null;
                 }
                 var json = File.ReadAllText(path);
-                var response = JsonSerializer.Deserialize<WebResponse>(json);
-                return response;
+                return JsonSerializer.Deserialize<WebResponse>(json);
             }
             catch
             {

@@ -28,7 +28,7 @@ namespace DataBrowser.Data
             // Not awaited: the ten-minute polling loop runs in the background while the first
             // forced update is awaited.
             CheckVersion();
-            await UpdateLoacalConfig(true);
+            await UpdateLocalConfig(true);
         }
 
         /// <summary>
@@ -56,11 +56,11 @@ namespace DataBrowser.Data
                 // The first periodic check happens ten minutes after start; the forced update
                 // covers startup.
                 await Task.Delay(10 * 60 * 1000);
-                await UpdateLoacalConfig(false);
+                await UpdateLocalConfig(false);
             }
         }
 
-        async Task UpdateLoacalConfig(bool forceUpdate)
+        async Task UpdateLocalConfig(bool forceUpdate)
         {
             var response = await GetConfigFromServer();
             if (response == null)
@@ -105,9 +105,9 @@ namespace DataBrowser.Data
                                 {
                                     if (!entry.IsDirectory)
                                     {
-                                        using (StreamReader sreader = new StreamReader(entry.OpenEntryStream(), Encoding.UTF8))
+                                        using (StreamReader reader = new StreamReader(entry.OpenEntryStream(), Encoding.UTF8))
                                         {
-                                            var xml = await sreader.ReadToEndAsync();
+                                            var xml = await reader.ReadToEndAsync();
                                             // Add throws on a duplicate entry key, aborting the
                                             // whole update through the catch below.
                                             newConfigs.Add(entry.Key, xml);
@@ -163,8 +163,7 @@ namespace DataBrowser.Data
                     submitUrl += "/Device/GetConfigs";
                 }
                 Log.Info("开始获取配置信息");
-                var respone = await DataManager.PostJson<GetConfigsResponse>(submitUrl, new GetConfigsRequest() { Version = LocalVersion });
-                return respone;
+                return await DataManager.PostJson<GetConfigsResponse>(submitUrl, new GetConfigsRequest() { Version = LocalVersion });
             }
             catch (Exception ex)
             {

@@ -145,11 +145,11 @@ namespace DataBrowser.Data
                 // Existing cookies are expired by re-adding them with a past expiry, two days
                 // back. This marks them expired in the container so the server list fully replaces
                 // them.
-                foreach (Cookie ccookie in container.GetAllCookies())
+                foreach (Cookie oldCookie in container.GetAllCookies())
                 {
-                    ccookie.Expired = true;
-                    ccookie.Expires = DateTime.Now.AddDays(-2);
-                    container.Add(ccookie);
+                    oldCookie.Expired = true;
+                    oldCookie.Expires = DateTime.Now.AddDays(-2);
+                    container.Add(oldCookie);
                 }
                 foreach (var c in cookies)
                 {
@@ -196,12 +196,12 @@ namespace DataBrowser.Data
                 }
                 else
                 {
-                    var rr = await webView.CoreWebView2.RunAsync(async t => {
+                    var webCookies = await webView.CoreWebView2.RunAsync(async t => {
                         var cookies = await t.CookieManager.GetCookiesAsync(url);
                         netCookies = cookies.Select(x => NetCookie.FromWebCookie(x)).ToList();
                         return netCookies;
                     });
-                    return rr.ToList();
+                    return webCookies.ToList();
                 }
             }
             catch (Exception e)
@@ -249,7 +249,7 @@ namespace DataBrowser.Data
                 {
                     container.SetCookies(url, value);
                 }
-                var a = container.GetCookies(url);
+                var urlCookies = container.GetCookies(url);
                 // The parsed cookie is copied into every webview of the profile so that their
                 // native stores stay in step with the shared container.
                 if (m_WebViews.TryGetValue(userName, out var dict))
@@ -257,9 +257,9 @@ namespace DataBrowser.Data
                     foreach (var item in dict)
                     {
                         var webView = item.Key;
-                        var u = item.Key.Run(t => t.Source);
-                        var ezz = container.GetCookies(u).Where(t => !t.HttpOnly).Select(t => t.Name + (string.IsNullOrEmpty(t.Value) ? "" : "=" + t.Value));
-                        var c2 = string.Join("; ", ezz);
+                        var source = item.Key.Run(t => t.Source);
+                        var pageCookies = container.GetCookies(source).Where(t => !t.HttpOnly).Select(t => t.Name + (string.IsNullOrEmpty(t.Value) ? "" : "=" + t.Value));
+                        var cookieString = string.Join("; ", pageCookies);
                         var netCookie = NetCookie.FromSystemCookie(cookie);
                         webView.CoreWebView2.Run(t => {
                             t.CookieManager.AddOrUpdateCookie(netCookie.ToWebCookie(webView));
@@ -298,15 +298,15 @@ namespace DataBrowser.Data
                     {
                         container.SetCookies(url, value);
                     }
-                    var a = container.GetCookies(url);
+                    var urlCookies = container.GetCookies(url);
                     if (m_WebViews.TryGetValue(userName, out var dict))
                     {
                         foreach (var item in dict)
                         {
                             var webView = item.Key;
-                            var u = item.Key.Run(t => t.Source);
-                            var ezz = container.GetCookies(u).Where(t => !t.HttpOnly).Select(t => t.Name + (string.IsNullOrEmpty(t.Value) ? "" : "=" + t.Value));
-                            var c2 = string.Join("; ", ezz);
+                            var source = item.Key.Run(t => t.Source);
+                            var pageCookies = container.GetCookies(source).Where(t => !t.HttpOnly).Select(t => t.Name + (string.IsNullOrEmpty(t.Value) ? "" : "=" + t.Value));
+                            var cookieString = string.Join("; ", pageCookies);
                             var netCookie = NetCookie.FromSystemCookie(cookie);
                             webView.CoreWebView2.Run(t => {
                                 t.CookieManager.AddOrUpdateCookie(netCookie.ToWebCookie(webView));
@@ -336,11 +336,11 @@ namespace DataBrowser.Data
                 return;
             }
             var netCookies = HttpManager.GetCookieContainer(userName).GetAllCookies().Select(x => NetCookie.FromSystemCookie(x));
-            var josn = JsonSerializer.Serialize(netCookies);
-            var rr = await DataManager.PostJson<BaseResponse>(ClientConfig.Instance.CommonConfig.SubmitUrl + "/Device/UpdateAndPushCookie", new UpdateCookieRequest {
+            var json = JsonSerializer.Serialize(netCookies);
+            await DataManager.PostJson<BaseResponse>(ClientConfig.Instance.CommonConfig.SubmitUrl + "/Device/UpdateAndPushCookie", new UpdateCookieRequest {
                 ClientId = fromClientId,
                 UserName = userName,
-                Cookie = josn
+                Cookie = json
             });
         }
 

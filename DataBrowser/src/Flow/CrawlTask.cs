@@ -77,15 +77,15 @@ namespace DataBrowser.Flow
             {
                 while (true)
                 {
-                    if (!m_Responses.TryDequeue(out var rr))
+                    if (!m_Responses.TryDequeue(out var webData))
                     {
                         break;
                     }
 
                     // Kept so that {ResponseBody}, {RequestUrl} and similar placeholders resolve
                     // against the response now being handled.
-                    m_CurrentWebData = rr;
-                    await step.Response(this, rr.Request, rr.Response);
+                    m_CurrentWebData = webData;
+                    await step.Response(this, webData.Request, webData.Response);
                 }
             }
             catch (Exception e)
@@ -168,9 +168,9 @@ namespace DataBrowser.Flow
 
             this.Id = taskId;
             this.Definition = definition;
-            foreach (Parameter pa in parameters)
+            foreach (Parameter parameter in parameters)
             {
-                Parameters[pa.Key] = pa.Value;
+                Parameters[parameter.Key] = parameter.Value;
             }
         }
 
@@ -194,10 +194,10 @@ namespace DataBrowser.Flow
                 return key;
             }
 
-            string param1 = GetSystemParameter(key, param);
-            if (!string.IsNullOrEmpty(param1))
+            string systemValue = GetSystemParameter(key, param);
+            if (!string.IsNullOrEmpty(systemValue))
             {
-                return param1;
+                return systemValue;
             }
 
             string value;
@@ -346,10 +346,10 @@ namespace DataBrowser.Flow
             e = Regex.Replace(e, @"\{\s*(?<name>[^\{\}\s:]*)(\s*:\s*(?<param>[^\{\}\s]*))?\s*\}", match =>
             {
                 string name = match.Groups["name"].Value;
-                string param1 = GetSystemParameter(name, match.Groups["param"].Value);
-                if (!string.IsNullOrEmpty(param1))
+                string systemValue = GetSystemParameter(name, match.Groups["param"].Value);
+                if (!string.IsNullOrEmpty(systemValue))
                 {
-                    return param1;
+                    return systemValue;
                 }
 
                 if (Parameters.ContainsKey(name))
@@ -369,7 +369,7 @@ namespace DataBrowser.Flow
         /// </summary>
         private string GetSystemParameter(string name, string param = null)
         {
-            RequestResponse rr = m_CurrentWebData;
+            RequestResponse webData = m_CurrentWebData;
             switch (name)
             {
                 case "random":
@@ -382,12 +382,12 @@ namespace DataBrowser.Flow
                 case "RequestHeader":
                 {
                     string? header = param;
-                    return rr.Request.Headers.FirstOrDefault(t=>t.Key==header).Value ?? string.Empty;
+                    return webData.Request.Headers.FirstOrDefault(t=>t.Key==header).Value ?? string.Empty;
                 }
                 case "RequestMethod":
-                    return rr.Request.Method;
+                    return webData.Request.Method;
                 case "ResponseCode":
-                    return rr.Response.StatusCode.ToString();
+                    return webData.Response.StatusCode.ToString();
                 case "ResponseBody":
                 {
                     string? encoding = param;
@@ -398,7 +398,7 @@ namespace DataBrowser.Flow
                         encoding = "UTF-8";
                     }
 
-                    return Encoding.GetEncoding(encoding).GetString(rr.Response.Content);
+                    return Encoding.GetEncoding(encoding).GetString(webData.Response.Content);
                 }
                 case "ClientId":
                     return ClientConfig.Instance.ClientId;
@@ -407,7 +407,7 @@ namespace DataBrowser.Flow
                     // C:/app/Files/.
                     return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files/").Replace("\\", "/");
                 case "RequestUrl":
-                    return rr.Request.Uri;
+                    return webData.Request.Uri;
                 case "RequestBody":
                 {
                     string? encoding = param;
@@ -416,16 +416,16 @@ namespace DataBrowser.Flow
                         encoding = "UTF-8";
                     }
 
-                    return Encoding.GetEncoding(encoding).GetString(rr.Request.Content);
+                    return Encoding.GetEncoding(encoding).GetString(webData.Request.Content);
                 }
                 case "ResponseBodyRaw":
                 {
-                    return Convert.ToBase64String(rr?.Response?.Content ?? Array.Empty<byte>());      
+                    return Convert.ToBase64String(webData?.Response?.Content ?? Array.Empty<byte>());      
                 }
                 case  "ResponseHeader":
                 {
                     string? header = param;
-                    return rr.Response.Headers.FirstOrDefault(t => t.Key == header).Value ?? string.Empty;
+                    return webData.Response.Headers.FirstOrDefault(t => t.Key == header).Value ?? string.Empty;
                 }
                 case "SubmitUrl":
                     return ClientConfig.Instance.CommonConfig.SubmitUrl;

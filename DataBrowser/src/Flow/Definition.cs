@@ -96,8 +96,8 @@ namespace DataBrowser.Flow
                     string? needParams = root.Element("NeedParams")?.Value;
                     if(!string.IsNullOrEmpty(needParams))
                     {
-                        string[] cookies = needParams.Split(',');
-                        NeedParams.AddRange(cookies);
+                        string[] paramNames = needParams.Split(',');
+                        NeedParams.AddRange(paramNames);
                     }
 
                 }

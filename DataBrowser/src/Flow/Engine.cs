@@ -111,19 +111,19 @@ namespace DataBrowser.Flow
             }
             else
             {
-                if (m_ExecutingStandalones.TryRemove(task.WindowName, out var sold))
+                if (m_ExecutingStandalones.TryRemove(task.WindowName, out var old))
                 {
-                    sold.Cancel();
-                    if (!sold.Finished && sold.CurrentStep is Steps.Js)
+                    old.Cancel();
+                    if (!old.Finished && old.CurrentStep is Steps.Js)
                     {
-                        var error = sold.Definition.ErrorHandler.Cancelled;
+                        var error = old.Definition.ErrorHandler.Cancelled;
                         if (error != null)
                         {
-                            sold.JsApi.Finish(task.HandleExpression(error.Result));
+                            old.JsApi.Finish(task.HandleExpression(error.Result));
                         }
                         else
                         {
-                            sold.JsApi.Finish("请配置ErrorHandler的Cancelled");
+                            old.JsApi.Finish("请配置ErrorHandler的Cancelled");
                         }
                     }
                 }

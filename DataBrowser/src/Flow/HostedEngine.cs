@@ -270,10 +270,9 @@ namespace DataBrowser.Flow
                                         window.Show();
                                     }
 
-                                    string? t;
                                     try
                                     {
-                                        t = await definition
+                                        result = await definition
                                         .Start(window.CurrentWebView.CoreWebView2, parameters, request.TaskId)
                                         .Execute();
                                     }
@@ -282,7 +281,6 @@ namespace DataBrowser.Flow
                                         source.TrySetException(ex);
                                         return;
                                     }
-                                    result = t;
                                     if (result == null)
                                     {
                                         source.TrySetResult("");
@@ -328,10 +326,9 @@ namespace DataBrowser.Flow
                             }
                         });
 
-                        string? r = await definition
+                        result = await definition
                         .Start(window.CurrentWebView.CoreWebView2, parameters, request.TaskId)
                         .Execute();
-                        result = r;
                         if (result == null)
                         {
                             return "";
@@ -347,12 +344,12 @@ namespace DataBrowser.Flow
             }
         }
 
-        public async Task<string> StartLocalTaskForSignalR(string t)
+        public async Task<string> StartLocalTaskForSignalR(string str)
         {
             CheckDomain();
             try
             {
-                StartLocalTaskRequest request = JsonSerializer.Deserialize<StartLocalTaskRequest>(t);
+                StartLocalTaskRequest request = JsonSerializer.Deserialize<StartLocalTaskRequest>(str);
                 return await SignalRManager.Instance.StartLocalTaskForSignalR(request);
             }
             catch (Exception ex)
@@ -399,7 +396,7 @@ namespace DataBrowser.Flow
             CheckDomain();
             try
             {
-                DataBrowser.Invoice.InvoiceHandler handler = new Invoice.InvoiceHandler();
+                InvoiceHandler handler = new InvoiceHandler();
                 decimal.TryParse(kpje, out var price);
                 var result = await handler.QueryInvoice(fpdm, fphm, kprq, fplx, price, jym, content);
                 if(result != null)

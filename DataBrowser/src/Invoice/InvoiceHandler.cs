@@ -514,7 +514,7 @@ namespace DataBrowser.Invoice
 
         private InvoiceQueryInfo? ParseAllEInvoiceQuery(string[] contents)
         {
-            var dataIndo = new InvoiceQueryInfo
+            var invoiceInfo = new InvoiceQueryInfo
             {
                 InvoiceDate = DateTimeFormat(contents[1]),
                 InvoiceCompany = contents[2],
@@ -533,16 +533,16 @@ namespace DataBrowser.Invoice
                 // A field 10 that is empty or longer than 10 characters is taken as not holding a
                 // total, so totals come from 11 and 15; otherwise 10 is the price and 15 the
                 // tax-inclusive total.
-                dataIndo.TotalTaxPrice = AmountFormat(contents[11]);
-                dataIndo.TotalPrice = AmountFormat(contents[15]);
+                invoiceInfo.TotalTaxPrice = AmountFormat(contents[11]);
+                invoiceInfo.TotalPrice = AmountFormat(contents[15]);
             }
             else
             {
-                dataIndo.TotalPrice = AmountFormat(contents[10]);
-                dataIndo.TotalTaxPrice = AmountFormat(contents[15]);
+                invoiceInfo.TotalPrice = AmountFormat(contents[10]);
+                invoiceInfo.TotalTaxPrice = AmountFormat(contents[15]);
             }
-            dataIndo.Amount = AmountFormat(contents[12]);
-            return dataIndo;
+            invoiceInfo.Amount = AmountFormat(contents[12]);
+            return invoiceInfo;
         }
 
         private InvoiceQueryInfo? ParseRollInvoiceQuery(string[] contents)
@@ -640,8 +640,8 @@ namespace DataBrowser.Invoice
             }
             // 备注信息  █ 发票明细信息：明细：服务名称≡规格型号≡单位≡数量≡单价≡金额（不含税）≡税率≡金额（含税）▄服务名称≡规格型号
             // ≡单位≡数量≡单价≡金额（不含税）≡税率≡金额（含税）▄服务名称≡规格型号≡单位≡数量≡单价≡金额（不含税）≡税率≡金额（含税）
-            var mocList = productContent.Split("▄", StringSplitOptions.None);
-            foreach (var product in mocList)
+            var items = productContent.Split("▄", StringSplitOptions.None);
+            foreach (var product in items)
             {
                 // 发票明细信息
                 var data = product.Split("▎", StringSplitOptions.None);
@@ -652,35 +652,35 @@ namespace DataBrowser.Invoice
                     data = new[] { product.Replace("≡", "█") };
                 }
 
-                foreach (var multipleData in data)
+                foreach (var group in data)
                 {
                     // Each group is split on "█" into columns; Split always returns at least one
                     // element, so the Any check always passes.
-                    var piData = multipleData.Split("█", StringSplitOptions.None);
+                    var columns = group.Split("█", StringSplitOptions.None);
 
-                    if (piData.Any())
+                    if (columns.Any())
                     {
                         // Categories 03 and 15 have no item parser and give an empty list; a short
-                        // piData array throws IndexOutOfRangeException.
+                        // columns array throws IndexOutOfRangeException.
                         switch (invoiceCategory)
                         {
                             case "20":
                             case "01":
                             case "31":
-                                products.Add(ParseSpecialInvoiceProducts(piData));
+                                products.Add(ParseSpecialInvoiceProducts(columns));
                                 break;
                             case "04":
-                                products.Add(ParseOrdinaryInvoiceProducts(piData));
+                                products.Add(ParseOrdinaryInvoiceProducts(columns));
                                 break;
                             case "32":
                             case "10":
-                                products.Add(ParseEInvoiceProducts(piData));
+                                products.Add(ParseEInvoiceProducts(columns));
                                 break;
                             case "11":
-                                products.Add(ParseRollInvoiceProducts(piData));
+                                products.Add(ParseRollInvoiceProducts(columns));
                                 break;
                             case "14":
-                                products.Add(ParseTollInvoiceProducts(piData));
+                                products.Add(ParseTollInvoiceProducts(columns));
                                 break;
                         }
                     }

@@ -119,7 +119,7 @@ namespace DataBrowser.Thread
     /// <summary>
     /// Microsoft.Web.WebView2.Wpf.WebView2的扩展方法类
     /// </summary>
-    public static class ThreadWebView2Extionsion
+    public static class ThreadWebView2Extensions
     {
         /// <summary>
         /// 在wpf WebView2运行线程执行方法（除WebView2.CoreWebView2属性访问外，其余操作都需要通过此方式才可以执行）
@@ -134,7 +134,7 @@ namespace DataBrowser.Thread
             // With no control there is nothing to run on, so the action is dropped without any
             // error.
             if (self.m_WebView == null) return;
-            using var l = new RunLogWriter("Run", sourceFilePath, sourceLineNumber, memberName);
+            using var writer = new RunLogWriter("Run", sourceFilePath, sourceLineNumber, memberName);
             // Invoke is synchronous: the caller blocks until the action has finished on the
             // control's thread, and a call made from that thread runs inline.
             self.m_WebView.Dispatcher.Invoke(() =>
@@ -172,7 +172,7 @@ namespace DataBrowser.Thread
             // disposed, so the two cases cannot be told apart from the result.
             T? result = default(T);
             if (self.m_WebView == null) return result;
-            using var l = new RunLogWriter("Run", sourceFilePath, sourceLineNumber, memberName);
+            using var writer = new RunLogWriter("Run", sourceFilePath, sourceLineNumber, memberName);
             self.m_WebView.Dispatcher.Invoke(() =>
             {
                 try
@@ -203,7 +203,7 @@ namespace DataBrowser.Thread
         {
             T? result = default;
             if (self.m_WebView == null) return result;
-            using var l = new RunLogWriter("RunAsync", sourceFilePath, sourceLineNumber, memberName);
+            using var writer = new RunLogWriter("RunAsync", sourceFilePath, sourceLineNumber, memberName);
             // The async lambda passed to BeginInvoke finishes at its first await, so awaiting the
             // dispatcher operation alone does not wait for the action; this source signals the
             // real end.
@@ -243,7 +243,7 @@ namespace DataBrowser.Thread
             [CallerMemberName] string memberName = "")
         {
             if (self.m_WebView == null) return;
-            using var l = new RunLogWriter("RunAsync", sourceFilePath, sourceLineNumber, memberName);
+            using var writer = new RunLogWriter("RunAsync", sourceFilePath, sourceLineNumber, memberName);
             var source = new TaskCompletionSource();
             // Same pattern as the generic RunAsync: BeginInvoke only queues the work, and the
             // completion source reports the end of the async action.

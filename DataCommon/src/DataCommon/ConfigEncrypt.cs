@@ -23,7 +23,6 @@ public class ConfigEncrypt
         newBytes = md5.ComputeHash(newBytes);
         // BitConverter writes bytes as "AB-CD-..."; the dashes are removed and the text lowercased
         // to give plain hex.
-        var msg = BitConverter.ToString(newBytes).Replace("-", "").ToLowerInvariant();
-        return msg;
+        return BitConverter.ToString(newBytes).Replace("-", "").ToLowerInvariant();
     }
 }

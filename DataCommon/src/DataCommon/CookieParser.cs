@@ -23,9 +23,9 @@ namespace DataCommon
                     "ddd, dd-MMM-yyyy HH:mm:ss 'GMT'",
                 };
 
-                if (DateTime.TryParseExact(str, dateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d2))
+                if (DateTime.TryParseExact(str, dateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time))
                 {
-                    return d2;
+                    return time;
                 }
 
                 if (int.TryParse(str, out var seconds))

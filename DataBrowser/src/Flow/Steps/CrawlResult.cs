@@ -8,8 +8,8 @@ namespace DataBrowser.Flow.Steps
         public override System.Threading.Tasks.Task<ExecuteStep> Execute(CrawlTask task, System.Threading.CancellationToken cancel)
         {
             var exeResult = SuccessResult(task);
-            var menu = task.HandleExpressionAndParam(Input);
-            task.OnCrawlResult(menu);
+            var result = task.HandleExpressionAndParam(Input);
+            task.OnCrawlResult(result);
             return System.Threading.Tasks.Task.FromResult(exeResult);
         }
 

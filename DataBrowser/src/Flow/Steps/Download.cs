@@ -71,12 +71,12 @@ namespace DataBrowser.Flow.Steps
                         {
                             requestMessage.Headers.UserAgent.ParseAdd(userAgent);
                         }
-                        var _referer = task.HandleExpression(Referer);
-                        if (!string.IsNullOrEmpty(_referer))
+                        var referer = task.HandleExpression(Referer);
+                        if (!string.IsNullOrEmpty(referer))
                         {
-                            requestMessage.Headers.Add("Referer", _referer);
+                            requestMessage.Headers.Add("Referer", referer);
                         }
-                        string content_type = "text/plain";
+                        string contentType = "text/plain";
                         foreach (var kv in Headers)
                         {
                             var v = task.HandleExpression(kv.Value);
@@ -84,7 +84,7 @@ namespace DataBrowser.Flow.Steps
                             // aside for the body content.
                             if (kv.Key.Equals("Content-Type"))
                             {
-                                content_type = v;
+                                contentType = v;
                                 continue;
                             }
                             requestMessage.Headers.Add(kv.Key, v);
@@ -103,7 +103,7 @@ namespace DataBrowser.Flow.Steps
                                 // RequestEncoding must be a name Encoding.GetEncoding knows, or
                                 // this throws into the catch below.
                                 var content = new StringContent(data, Encoding.GetEncoding(RequestEncoding));
-                                content.Headers.ContentType = MediaTypeHeaderValue.Parse(content_type);
+                                content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
                                 requestMessage.Content = content;
                                 break;
                         }
@@ -190,9 +190,9 @@ namespace DataBrowser.Flow.Steps
             // TimeOut, in milliseconds, defaults to 10000 and is used for connect, keep-alive ping
             // and whole-request timeouts.
             TimeOut = int.Parse(element.Element("TimeOut")?.Value ?? "10000");
-            string format = System.Text.Encoding.UTF8.WebName;
-            RequestEncoding = element.Element("RequestEncoding")?.Value ?? format;
-            ResponseEncoding = element.Element("ResponseEncoding")?.Value ?? format;
+            string defaultEncoding = System.Text.Encoding.UTF8.WebName;
+            RequestEncoding = element.Element("RequestEncoding")?.Value ?? defaultEncoding;
+            ResponseEncoding = element.Element("ResponseEncoding")?.Value ?? defaultEncoding;
             // Only the exact text "true" disables the proxy.
             DisableProxy = element.Element("DisableProxy")?.Value == "true";
             var headers = element.Element("Headers");

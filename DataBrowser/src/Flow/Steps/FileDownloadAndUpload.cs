@@ -72,22 +72,22 @@ namespace DataBrowser.Flow.Steps
                     using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(TimeOut) })
                     using (var message = new System.Net.Http.HttpRequestMessage(new HttpMethod(UploadMethod), uploadUrl))
                     {
-                        string content_type = "text/plain";
+                        string contentType = "text/plain";
                         foreach (var kv in UploadHeaders)
                         {
                             var v = task.HandleExpression(kv.Value);
                             if (kv.Key.Equals("Content-Type"))
                             {
-                                content_type = v;
+                                contentType = v;
                                 continue;
                             }
                             message.Headers.Add(kv.Key, v);
                         }
                         
-                        using (var bc = new ByteArrayContent(content))
+                        using (var byteContent = new ByteArrayContent(content))
                         {
-                            bc.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(content_type);
-                            message.Content = bc;
+                            byteContent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
+                            message.Content = byteContent;
                             using (var resp = await client.SendAsync(message))
                             {
                                 var str = await resp.Content.ReadAsStringAsync();

@@ -27,7 +27,7 @@ namespace DataBrowser.Flow.Steps
             // complete it from outside this method.
             task.TaskSource = completeSource;
             // Cancellation completes the step as a success, not as a cancellation.
-            cancel.Register(() => { CompletSuccess(task); });
+            cancel.Register(() => { CompleteSuccess(task); });
             if (NeedRunInfo)
             {
                 task.WebView.Run(t => { t.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All); });
@@ -58,7 +58,7 @@ namespace DataBrowser.Flow.Steps
                 // Handlers and the filter are detached on the UI dispatcher after the step
                 // completes, however it completes, so they do not pile up over several
                 // navigations.
-                completeSource.Task.ContinueWith((async) =>
+                completeSource.Task.ContinueWith(_ =>
                 {
                     MainWindow.Instance.Dispatcher.BeginInvoke(() =>
                     {
@@ -88,11 +88,11 @@ namespace DataBrowser.Flow.Steps
 
         public Task Loaded(CrawlTask task, CoreWebView2DOMContentLoadedEventArgs e)
         {
-            CompletSuccess(task);
+            CompleteSuccess(task);
             return Task.CompletedTask;
         }
 
-        private void CompletSuccess(CrawlTask task)
+        private void CompleteSuccess(CrawlTask task)
         {
             var completeSource = task.TaskSource;
             // Guards against a second completion, such as Loaded and cancellation both firing;
@@ -107,7 +107,6 @@ namespace DataBrowser.Flow.Steps
         public override void Load(XElement element)
         {
             base.Load(element);
-            var waitType = element.Attribute("WaitType")?.Value;
             Url = element.Attribute("Url")?.Value;
             NeedRunInfo = element.Attribute("NeedRunInfo")?.Value == "true";
         }

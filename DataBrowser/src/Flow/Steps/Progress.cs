@@ -62,7 +62,7 @@ namespace DataBrowser.Flow.Steps
                 var finished = double.Parse(task.HandleExpressionAndParam(Finished));
                 // With the default TotalWork of 0 this is a double division, so it gives NaN or
                 // Infinity and does not throw.
-                var per = finished / totalWork;
+                var ratio = finished / totalWork;
             }
             catch (Exception ex)
             {

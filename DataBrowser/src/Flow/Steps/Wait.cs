@@ -33,7 +33,7 @@ namespace DataBrowser.Flow.Steps
 
             // Registered once TaskSource is set, so an already cancelled token completes this run;
             // the registration is released when the run completes.
-            var registration = cancel.Register(() => { CompletSuccess(task); });
+            var registration = cancel.Register(() => { CompleteSuccess(task); });
             completeSource.Task.ContinueWith(_ => registration.Dispose());
             return completeSource.Task;
         }
@@ -46,12 +46,12 @@ namespace DataBrowser.Flow.Steps
 
                 if (m_UrlRegEx.IsMatch(url))
                 {
-                    CompletSuccess(task);
+                    CompleteSuccess(task);
                 }
             }
         }
 
-        private void CompletSuccess(CrawlTask task)
+        private void CompleteSuccess(CrawlTask task)
         {
             Log.Debug(
                 $"[{task.Id}] {task.Definition.Name} Wait Success, Type:{WaitType}, Url:{Url}");
@@ -84,7 +84,7 @@ namespace DataBrowser.Flow.Steps
 
             if (m_UrlRegEx.IsMatch(request.Uri))
             {
-                CompletSuccess(task);
+                CompleteSuccess(task);
             }
 
             return Task.CompletedTask;
