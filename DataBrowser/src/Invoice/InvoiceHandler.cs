@@ -161,7 +161,7 @@ namespace DataBrowser.Invoice
                 // null payload, such as when content is the JSON literal null.
                 var resObject = new BaseResponse<VatQueryBase>
                 {
-                    ResCode = 1000,
+                    ResCode = ResCode.Success,
                     Msg = "查询成功",
                     Data = JsonConvert.DeserializeObject<VatQueryBase>(content)
                 };
@@ -170,7 +170,7 @@ namespace DataBrowser.Invoice
                 instance.ResCode = resObject.ResCode.ToString();
                 // With no payload, ResCode stays "1000" and IsSuccess keeps the value
                 // InvoiceQueryResult gives it by default.
-                if (resObject.ResCode != 1000 || resObject.Data == null)
+                if (resObject.ResCode != ResCode.Success || resObject.Data == null)
                 {
                     return instance;
                 }
@@ -182,7 +182,7 @@ namespace DataBrowser.Invoice
                     // For categories 31 and 32 only, a parameter error (mapped to
                     // IncorrectCheckCode) also clears IsSuccess; for other categories the flag is
                     // left as it is.
-                    if (invoiceCategory == "31" || invoiceCategory == "32")
+                    if (invoiceCategory == InvoiceCategory.AllESpecialInvoice || invoiceCategory == InvoiceCategory.AllEInvoice)
                     {
                         if (instance.ValidateCode == InvoiceValidateCode.IncorrectCheckCode)
                         {
@@ -244,7 +244,7 @@ namespace DataBrowser.Invoice
             switch (invoiceCategory)
             {
                 // 专票
-                case "01":
+                case InvoiceCategory.SpecialInvoice:
                     {
                         invoiceInfo = ParseSpecialInvoiceQuery(contents);
                         invoiceRemark = contents[17];
@@ -252,7 +252,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 专票电子发票（增值税专用发票）
-                case "20":
+                case InvoiceCategory.ESpecialInvoice:
                     {
                         invoiceInfo = ParseSpecialInvoiceQuery(contents);
                         invoiceRemark = contents[17];
@@ -260,7 +260,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 全电发票(普通发票)
-                case "32":
+                case InvoiceCategory.AllEInvoice:
                     {
                         invoiceInfo = ParseAllEInvoiceQuery(contents);
                         invoiceRemark = contents[16];
@@ -268,7 +268,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 全电发票(专用发票)
-                case "31":
+                case InvoiceCategory.AllESpecialInvoice:
                     {
                         invoiceInfo = ParseAllESpecialInvoiceQuery(contents);
                         invoiceRemark = contents[17];
@@ -276,7 +276,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 机动车发票
-                case "03":
+                case InvoiceCategory.VehicleInvoice:
                     {
                         invoiceInfo = ParseVehicleInvoice(contents);
                         invoiceRemark = contents[28];
@@ -284,7 +284,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 普票
-                case "04":
+                case InvoiceCategory.OrdinaryInvoice:
                     {
                         invoiceInfo = ParseOrdinaryInvoiceQuery(contents);
                         invoiceRemark = contents[17];
@@ -292,7 +292,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 数电发票（增值税普通发票）
-                case "10":
+                case InvoiceCategory.EInvoice:
                     {
                         invoiceInfo = ParseEInvoiceQuery(contents);
                         invoiceRemark = contents[16];
@@ -300,7 +300,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 卷票
-                case "11":
+                case InvoiceCategory.RollInvoice:
                     {
                         invoiceInfo = ParseRollInvoiceQuery(contents);
                         invoiceRemark = contents[13];
@@ -308,7 +308,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 路桥票
-                case "14":
+                case InvoiceCategory.TollInvoice:
                     {
                         invoiceInfo = ParseTollInvoiceQuery(contents);
                         invoiceRemark = contents[16];
@@ -316,7 +316,7 @@ namespace DataBrowser.Invoice
                     }
                     break;
                 // 二手车
-                case "15":
+                case InvoiceCategory.UsedVehicleInvoice:
                     // Categories not listed here leave invoiceInfo null, and the method returns
                     // null.
                     invoiceInfo = ParseUsedVehicleInvoiceQuery(contents);
@@ -664,22 +664,22 @@ namespace DataBrowser.Invoice
                         // columns array throws IndexOutOfRangeException.
                         switch (invoiceCategory)
                         {
-                            case "20":
-                            case "01":
-                            case "31":
+                            case InvoiceCategory.ESpecialInvoice:
+                            case InvoiceCategory.SpecialInvoice:
+                            case InvoiceCategory.AllESpecialInvoice:
                                 products.Add(ParseSpecialInvoiceProducts(columns));
                                 break;
-                            case "04":
+                            case InvoiceCategory.OrdinaryInvoice:
                                 products.Add(ParseOrdinaryInvoiceProducts(columns));
                                 break;
-                            case "32":
-                            case "10":
+                            case InvoiceCategory.AllEInvoice:
+                            case InvoiceCategory.EInvoice:
                                 products.Add(ParseEInvoiceProducts(columns));
                                 break;
-                            case "11":
+                            case InvoiceCategory.RollInvoice:
                                 products.Add(ParseRollInvoiceProducts(columns));
                                 break;
-                            case "14":
+                            case InvoiceCategory.TollInvoice:
                                 products.Add(ParseTollInvoiceProducts(columns));
                                 break;
                         }
